@@ -47,10 +47,9 @@ namespace Get.Front.Logus.Handlers
                 if (DiscountAlreadyExist(tuple.order, discountItems))
                     return;
 
-                // The success popup shows only when selective discounts are enabled and applying
-                // succeeds. With the setting off, the failure popup shows even if nothing went
-                // wrong.
-                if (Get.Front.Logus.Properties.Settings.Default.SetSelectiveDiscount && TryApplyDiscount((tuple.order, tuple.op, tuple.view), discountItems))
+                // The success popup shows when applying succeeds, selectively or not as the
+                // settings say; otherwise the failure popup shows.
+                if (TryApplyDiscount((tuple.order, tuple.op, tuple.view), discountItems))
                 {
                     tuple.view.ShowOkPopup("Get.Front.Logus", $"Скидка успешно применена к заказу {tuple.order.Number}");
                     tuple.op.AddNotificationMessage($"Скидка успешно применена к заказу {tuple.order.Number}", "Get.Front.Logus");
