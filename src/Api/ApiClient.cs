@@ -98,6 +98,9 @@ namespace Get.Front.Logus.Api
             // Обработка статуса Unauthorized. Перезапрос на авторизацию, если токен устарел (dev).
             if (response.StatusCode == HttpStatusCode.Unauthorized || responseValue.Contains("Имя пользователя не предоставлено"))
             {
+                // A refused sign-in gives null, as a wrong login does, instead of signing in again.
+                if (isAuthorization)
+                    return null;
                 _authData = await Authorization();
                 if (_authData == null)
                     throw new Exception("Error 500. Authorization failed. Check the login and password for the Logus server in the configuration file.");

@@ -1,6 +1,7 @@
 // Stand-in for the hotel's Logus PMS server: the four calls that Get.Front.Logus makes, served on
 // 127.0.0.1 from a JSON data file of accounts and guests (key cards, folios, reservations).
-// Tokens live in memory, so a restarted server makes the plugin sign in again.
+// Tokens live in memory, so a restarted server makes the plugin sign in again. A wrong login gets
+// 400, or the status given as "WrongLoginStatus" in the data file.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -72,7 +73,7 @@ namespace Stubs.Logus
                 var account = _data["Accounts"].AsArray().FirstOrDefault(a =>
                     (string)a["UserName"] == query["userName"] && (string)a["Password"] == query["password"]);
                 if (account == null)
-                    return (400, "\"Wrong user name or password.\"");
+                    return ((int?)_data["WrongLoginStatus"] ?? 400, "\"Wrong user name or password.\"");
                 var token = Guid.NewGuid().ToString("N");
                 lock (_tokens)
                     _tokens.Add(token);

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using FrontHost;
 using Get.Front.Logus.DB;
 using Get.Front.Logus.DTOs;
@@ -40,9 +41,10 @@ namespace Get.Front.Logus.Tests
         public int Port { get; }
 
         /// <summary>
-        /// A new server on the same port, which knows none of the tokens it gave out before.
+        /// A new server on the same port, which knows none of the tokens it gave out before and
+        /// answers a wrong login with the given status.
         /// </summary>
-        public void Restart()
+        public void Restart(int wrongLoginStatus = 400)
         {
             _server?.Dispose();
             var today = DateTime.Today;
@@ -53,7 +55,7 @@ namespace Get.Front.Logus.Tests
                 Guest("1005", "IN", "2021", today.AddDays(-1)),
                 Guest("1006", "OUT", "2021", today)
             };
-            _server = new LogusServer(Port, $@"{{""Accounts"":[{{""UserName"":""restaurant"",""Password"":""secret""}}],""Guests"":[{string.Join(",", guests)}]}}");
+            _server = new LogusServer(Port, $@"{{""WrongLoginStatus"":{wrongLoginStatus},""Accounts"":[{{""UserName"":""restaurant"",""Password"":""secret""}}],""Guests"":[{string.Join(",", guests)}]}}");
         }
 
         private static string Guest(string card, string status, string code, DateTime scheduled)
@@ -86,6 +88,7 @@ namespace Get.Front.Logus.Tests
         public void Dispose()
         {
             _host.Stop();
+            _logus.Restart();
         }
 
         private DiscountType PluginDiscount => _terminal.Data.DiscountTypes[0];
@@ -101,6 +104,11 @@ namespace Get.Front.Logus.Tests
             foreach (var product in products)
                 _terminal.AddProduct(product);
             return order;
+        }
+
+        private static void Completes(Action step)
+        {
+            Assert.True(Task.Run(step).Wait(TimeSpan.FromSeconds(30)), "the step did not return");
         }
 
         private void SwipeCard(string track2)
@@ -131,6 +139,7 @@ namespace Get.Front.Logus.Tests
         [InlineData("DiscountId", "Не настроена скидка для работы с заказами с гостями Logus.")]
         [InlineData("IsAutomatic", "Некорректная настройка у скидкм 'Logus ALL IN'.")]
         [InlineData("ApiPassword", "Некорректно указан(-ы) логин и(-ли) пароль для подключения к серверу Logus.")]
+        [InlineData("ApiPassword refused with 401", "Некорректно указан(-ы) логин и(-ли) пароль для подключения к серверу Logus.")]
         public void FailedStartCheckShowsItsErrorAndShutsThePluginDown(string broken, string error)
         {
             switch (broken)
@@ -147,9 +156,13 @@ namespace Get.Front.Logus.Tests
                 case "ApiPassword":
                     Settings.Default.ApiPassword = "wrong";
                     break;
+                case "ApiPassword refused with 401":
+                    _logus.Restart(401);
+                    Settings.Default.ApiPassword = "wrong";
+                    break;
             }
 
-            _host.Start();
+            Completes(_host.Start);
 
             Assert.True(Shown(error));
             Assert.True(Shown("[host] the plugin called Shutdown()"));
