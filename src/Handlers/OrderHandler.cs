@@ -62,7 +62,7 @@ namespace Get.Front.Logus.Handlers
             }
             catch (Exception ex)
             {
-                LogHandler.ErrorLog(_source, (ex as Exception).InnerException ?? ex);
+                LogHandler.ErrorLog(_source, ex.InnerException ?? ex);
                 LogHandler.FullErrorLog(_source, ex);
             }
         }
@@ -94,13 +94,13 @@ namespace Get.Front.Logus.Handlers
             catch (JsonReaderException ex)
             {
                 PluginContext.Operations.AddErrorMessage("Не удалось считать описание блюда. Исправьте описание в карточке блюда и попробуйте еще раз.", "Get.Front.Logus");
-                LogHandler.ErrorLog(_source, (ex as Exception).InnerException ?? ex);
+                LogHandler.ErrorLog(_source, ex.InnerException ?? ex);
                 LogHandler.FullErrorLog(_source, ex);
                 return false;
             }
             catch (Exception ex)
             {
-                LogHandler.ErrorLog(_source, (ex as Exception).InnerException ?? ex);
+                LogHandler.ErrorLog(_source, ex.InnerException ?? ex);
                 LogHandler.FullErrorLog(_source, ex);
                 return false;
             }
@@ -123,7 +123,7 @@ namespace Get.Front.Logus.Handlers
             }
             catch (NotSupportedException ex)
             {
-                LogHandler.ErrorLog(_source, (ex as Exception).InnerException ?? ex);
+                LogHandler.ErrorLog(_source, ex.InnerException ?? ex);
                 LogHandler.FullErrorLog(_source, ex);
             }
         }
@@ -140,13 +140,13 @@ namespace Get.Front.Logus.Handlers
             catch (JsonReaderException ex)
             {
                 PluginContext.Operations.AddErrorMessage("Не удалось считать описание блюда. Исправьте описание в карточке блюда и попробуйте еще раз.", "Get.Front.Logus");
-                LogHandler.ErrorLog(_source, (ex as Exception).InnerException ?? ex);
+                LogHandler.ErrorLog(_source, ex.InnerException ?? ex);
                 LogHandler.FullErrorLog(_source, ex);
                 return false;
             }
             catch (Exception ex)
             {
-                LogHandler.ErrorLog(_source, (ex as Exception).InnerException ?? ex);
+                LogHandler.ErrorLog(_source, ex.InnerException ?? ex);
                 LogHandler.FullErrorLog(_source, ex);
                 return false;
             }
@@ -257,7 +257,7 @@ namespace Get.Front.Logus.Handlers
             }
             catch (EntityModifiedException ex)
             {
-                LogHandler.ErrorLog(_source, (ex as Exception).InnerException ?? ex);
+                LogHandler.ErrorLog(_source, ex.InnerException ?? ex);
                 LogHandler.FullErrorLog(_source, ex);
                 Thread.Sleep(2000);
                 tuple.order = PluginContext.Operations.GetOrderById(tuple.order.Id);
@@ -283,7 +283,7 @@ namespace Get.Front.Logus.Handlers
 
             foreach (var discItem in discountItems)
             {
-                var orderItem = orderItems.OfType<IOrderProductItem>().FirstOrDefault(i => i.Id == discItem.Item1);
+                var orderItem = orderItems.FirstOrDefault(i => i.Id == discItem.Item1);
                 if (orderItem != null)
                 {
                     decimal discountWithoutAppliedDiscountItemSum = decimal.Zero;
@@ -341,7 +341,7 @@ namespace Get.Front.Logus.Handlers
             }
             catch (EntityModifiedException ex)
             {
-                LogHandler.ErrorLog(_source, (ex as Exception).InnerException ?? ex);
+                LogHandler.ErrorLog(_source, ex.InnerException ?? ex);
                 LogHandler.FullErrorLog(_source, ex);
                 Thread.Sleep(2000);
                 tuple.order = PluginContext.Operations.GetOrderById(tuple.order.Id);
@@ -350,7 +350,7 @@ namespace Get.Front.Logus.Handlers
             catch (Exception ex)
             {
                 PluginContext.Operations.AddErrorMessage($"Не удалось сохранить информацию о заказе {tuple.order.Number} и гостем с пакетом \"ALL IN\"! Обратитесь в техническую поддержку.", "Get.Front.Logus");
-                LogHandler.ErrorLog(_source, (ex as Exception).InnerException ?? ex);
+                LogHandler.ErrorLog(_source, ex.InnerException ?? ex);
                 LogHandler.FullErrorLog(_source, ex);
             }
         }
