@@ -139,19 +139,19 @@ namespace Get.Front.Logus.Api
             }
             catch (Exception e)
             {
-                PluginContext.Operations.AddErrorMessage("Произошла ошибка при отправке запроса.", "Get.Front.Logus");
+                PluginContext.Operations.AddErrorMessage("Произошла ошибка при отправке запроса.", LogusPlugin.Sender);
                 LogHandler.ErrorLog(_source, e.InnerException ?? e);
                 LogHandler.FullErrorLog(_source, e);
                 
                 if (e.Message.Contains("Error 406"))
                 {
-                    vm.ShowOkPopup("Get.Front.Logus", "Сервер не отвечает. Попробуйте провести добавление карты позже.");
+                    vm.ShowOkPopup(LogusPlugin.Sender, "Сервер не отвечает. Попробуйте провести добавление карты позже.");
                     throw new WebException();
                 }
                 if (e.Message.Contains("Error 500"))
                 {
                     vm.ShowOkPopup(
-                        "Get.Front.Logus",
+                        LogusPlugin.Sender,
                         "Не удалось провести авторизацию. Проверьте логин и пароль от сервера Logus в конфигурационном файле.");
                     throw new WebException();
                 }
@@ -160,7 +160,7 @@ namespace Get.Front.Logus.Api
                 if (e.InnerException?.InnerException is System.Net.Sockets.SocketException sockEx &&
                     sockEx.Message.Contains("Сделана попытка выполнить операцию на сокете для недоступного хоста"))
                 {
-                    vm.ShowOkPopup("Get.Front.Logus", "Сервер недоступен. Проверьте подключение к интернету");
+                    vm.ShowOkPopup(LogusPlugin.Sender, "Сервер недоступен. Проверьте подключение к интернету");
                     throw new WebException();
                 }
             }

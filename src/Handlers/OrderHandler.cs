@@ -38,7 +38,7 @@ namespace Get.Front.Logus.Handlers
                 if (!TryGetDiscountItem(tuple.order.Items, out List<(Guid, decimal)> discountItems))
                 {
                     LogHandler.WarnLog($"No items for apply discoount in order {tuple.order.Number} (id: {tuple.order.Id}).");
-                    tuple.view.ShowOkPopup("Get.Front.Logus", "Нет позиций, к которым можно применить скидку.");
+                    tuple.view.ShowOkPopup(LogusPlugin.Sender, "Нет позиций, к которым можно применить скидку.");
                     return;
                 }
 
@@ -51,13 +51,13 @@ namespace Get.Front.Logus.Handlers
                 // settings say; otherwise the failure popup shows.
                 if (TryApplyDiscount((tuple.order, tuple.op, tuple.view), discountItems))
                 {
-                    tuple.view.ShowOkPopup("Get.Front.Logus", $"Скидка успешно применена к заказу {tuple.order.Number}");
-                    tuple.op.AddNotificationMessage($"Скидка успешно применена к заказу {tuple.order.Number}", "Get.Front.Logus");
+                    tuple.view.ShowOkPopup(LogusPlugin.Sender, $"Скидка успешно применена к заказу {tuple.order.Number}");
+                    tuple.op.AddNotificationMessage($"Скидка успешно применена к заказу {tuple.order.Number}", LogusPlugin.Sender);
                 }
                 else
                 {
-                    tuple.view.ShowOkPopup("Get.Front.Logus", $"Не удалось применить скидку к заказу {tuple.order.Number}");
-                    tuple.op.AddErrorMessage($"Не удалось применить скидку к заказу {tuple.order.Number}", "Get.Front.Logus");
+                    tuple.view.ShowOkPopup(LogusPlugin.Sender, $"Не удалось применить скидку к заказу {tuple.order.Number}");
+                    tuple.op.AddErrorMessage($"Не удалось применить скидку к заказу {tuple.order.Number}", LogusPlugin.Sender);
                 }
             }
             catch (Exception ex)
@@ -93,7 +93,7 @@ namespace Get.Front.Logus.Handlers
             }
             catch (JsonReaderException ex)
             {
-                PluginContext.Operations.AddErrorMessage("Не удалось считать описание блюда. Исправьте описание в карточке блюда и попробуйте еще раз.", "Get.Front.Logus");
+                PluginContext.Operations.AddErrorMessage("Не удалось считать описание блюда. Исправьте описание в карточке блюда и попробуйте еще раз.", LogusPlugin.Sender);
                 LogHandler.ErrorLog(_source, ex.InnerException ?? ex);
                 LogHandler.FullErrorLog(_source, ex);
                 return false;
@@ -139,7 +139,7 @@ namespace Get.Front.Logus.Handlers
             }
             catch (JsonReaderException ex)
             {
-                PluginContext.Operations.AddErrorMessage("Не удалось считать описание блюда. Исправьте описание в карточке блюда и попробуйте еще раз.", "Get.Front.Logus");
+                PluginContext.Operations.AddErrorMessage("Не удалось считать описание блюда. Исправьте описание в карточке блюда и попробуйте еще раз.", LogusPlugin.Sender);
                 LogHandler.ErrorLog(_source, ex.InnerException ?? ex);
                 LogHandler.FullErrorLog(_source, ex);
                 return false;
@@ -200,7 +200,7 @@ namespace Get.Front.Logus.Handlers
                 if (tuple.order.BillTime.HasValue)
                 {
                     LogHandler.WarnLog($"The discount cannot be applied after printing the bill cheque. Order {tuple.order.Number} (id: {tuple.order.Id}).");
-                    tuple.view.ShowOkPopup("Get.Front.Logus", "Нельзя применить скидку после печати пречека. Отмените пречек, чтобы применилась скидка.");
+                    tuple.view.ShowOkPopup(LogusPlugin.Sender, "Нельзя применить скидку после печати пречека. Отмените пречек, чтобы применилась скидка.");
                     return false;
                 }
 
@@ -325,7 +325,7 @@ namespace Get.Front.Logus.Handlers
             {
                 if (!CustomDataDb.TryGet(tuple.order.Id, out OrderInfo orderInfo))
                 {
-                    tuple.op.DeleteOrderExternalData("Logus", tuple.order, LogusPlugin.Credentials);
+                    tuple.op.DeleteOrderExternalData(LogusPlugin.OlapExternalKey, tuple.order, LogusPlugin.Credentials);
                     return;
                 }
 
@@ -333,11 +333,11 @@ namespace Get.Front.Logus.Handlers
                     d.Discount.DiscountType.Id == LogusPlugin.DiscountType.Id);
                 if (appliedDiscount == null)
                 {
-                    tuple.op.DeleteOrderExternalData("Logus", tuple.order, LogusPlugin.Credentials);
+                    tuple.op.DeleteOrderExternalData(LogusPlugin.OlapExternalKey, tuple.order, LogusPlugin.Credentials);
                     return;
                 }
 
-                tuple.op.AddOrderExternalData("Logus", orderInfo.RoomCode, true, tuple.order, LogusPlugin.Credentials);
+                tuple.op.AddOrderExternalData(LogusPlugin.OlapExternalKey, orderInfo.RoomCode, true, tuple.order, LogusPlugin.Credentials);
             }
             catch (EntityModifiedException ex)
             {
@@ -349,7 +349,7 @@ namespace Get.Front.Logus.Handlers
             }
             catch (Exception ex)
             {
-                PluginContext.Operations.AddErrorMessage($"Не удалось сохранить информацию о заказе {tuple.order.Number} и гостем с пакетом \"ALL IN\"! Обратитесь в техническую поддержку.", "Get.Front.Logus");
+                PluginContext.Operations.AddErrorMessage($"Не удалось сохранить информацию о заказе {tuple.order.Number} и гостем с пакетом \"ALL IN\"! Обратитесь в техническую поддержку.", LogusPlugin.Sender);
                 LogHandler.ErrorLog(_source, ex.InnerException ?? ex);
                 LogHandler.FullErrorLog(_source, ex);
             }
