@@ -22,7 +22,7 @@ namespace Get.Front.Logus.Handlers
         /// <para>Method for show a dialog to search client in Logus.</para>
         /// </summary>
         /// <param name="tuple"> Tuple of order, operation service, view manager.</param>
-        public static void SearchClient((IOrder order, IOperationService operVervice, IViewManager vm) tuple)
+        public static void SearchClient((IOrder order, IOperationService operationService, IViewManager vm) tuple)
         {
             try
             {
@@ -40,13 +40,13 @@ namespace Get.Front.Logus.Handlers
         /// <para> Method displays a dialog to search for the client in Logus and show result.</para>
         /// </summary>
         /// <param name="tuple"> Tuple of order, operation service, view manager.</param>
-        private static async Task SearchClientDialog((IOrder order, IOperationService operVervice, IViewManager vm) tuple)
+        private static async Task SearchClientDialog((IOrder order, IOperationService operationService, IViewManager vm) tuple)
         {
             var settings = new ExtendedInputDialogSettings {EnableCardSlider = true, TabTitleBarcode = "Отсканируйте карту гостя"};
-            var inputStr = tuple.vm.ShowExtendedInputDialog(LogusPlugin.Sender,"Введите номер телефона гостя или отсканируйте карту", settings) as CardInputDialogResult;
+            var cardInput = tuple.vm.ShowExtendedInputDialog(LogusPlugin.Sender,"Введите номер телефона гостя или отсканируйте карту", settings) as CardInputDialogResult;
             // The search runs only when a card track was read; a typed phone number leaves Track2
             // empty, so nothing is looked up and the order gets no guest.
-            var guestReservation = inputStr != null && !string.IsNullOrEmpty(inputStr.Track2) ? await SearchClient(tuple.vm, inputStr.Track2) : null;
+            var guestReservation = cardInput != null && !string.IsNullOrEmpty(cardInput.Track2) ? await SearchClient(tuple.vm, cardInput.Track2) : null;
             var guestAdded = false;
             // Passing the reservation's own Transactions as the out argument replaces that list
             // with the single matching package transaction, or with an empty list when there is no
@@ -122,7 +122,7 @@ namespace Get.Front.Logus.Handlers
         /// <param name="tuple">Tuple of an order, an operation service and an view manager.</param>
         /// <param name="guestReservation">Reservation with client.</param>
         /// <param name="transactions">Output parameter. Transaction client into the list type <see cref="DTOs.Transaction"/>.</param>
-        private static bool CanBeApplyDiscount((IOrder order, IOperationService operVervice, IViewManager vm) tuple, DTOs.Reservation guestReservation, out List<DTOs.Transaction> transactions)
+        private static bool CanBeApplyDiscount((IOrder order, IOperationService operationService, IViewManager vm) tuple, DTOs.Reservation guestReservation, out List<DTOs.Transaction> transactions)
         {
             // The all-inclusive package counts only when the reservation status is "IN"; the
             // one-time service is checked whatever the status.

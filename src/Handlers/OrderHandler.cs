@@ -279,21 +279,21 @@ namespace Get.Front.Logus.Handlers
                 .OfType<IOrderProductItem>()
                 .Where(i => !i.Deleted).ToList();
 
-            var discountWithoutAppliedDiscount = order.AppliedDiscounts.FirstOrDefault(x => x.Discount.DiscountType.Id == LogusPlugin.DiscountType.Id);
+            var appliedDiscount = order.AppliedDiscounts.FirstOrDefault(x => x.Discount.DiscountType.Id == LogusPlugin.DiscountType.Id);
 
             foreach (var discItem in discountItems)
             {
                 var orderItem = orderItems.FirstOrDefault(i => i.Id == discItem.Item1);
                 if (orderItem != null)
                 {
-                    decimal discountWithoutAppliedDiscountItemSum = decimal.Zero;
-                    bool isAppliedDiscount = discountWithoutAppliedDiscount != null && discountWithoutAppliedDiscount.DiscountSumByOrderItemId.TryGetValue(orderItem.Id, out discountWithoutAppliedDiscountItemSum);
-                    discountWithoutAppliedDiscountItemSum = isAppliedDiscount && discountWithoutAppliedDiscountItemSum != decimal.Zero && orderItem.ResultSum != decimal.Zero ? discountWithoutAppliedDiscountItemSum + orderItem.ResultSum :
-                        isAppliedDiscount && discountWithoutAppliedDiscountItemSum != decimal.Zero ? discountWithoutAppliedDiscountItemSum : orderItem.ResultSum;
-                    if (discountWithoutAppliedDiscountItemSum == decimal.Zero)
+                    decimal itemDiscountSum = decimal.Zero;
+                    bool isAppliedDiscount = appliedDiscount != null && appliedDiscount.DiscountSumByOrderItemId.TryGetValue(orderItem.Id, out itemDiscountSum);
+                    itemDiscountSum = isAppliedDiscount && itemDiscountSum != decimal.Zero && orderItem.ResultSum != decimal.Zero ? itemDiscountSum + orderItem.ResultSum :
+                        isAppliedDiscount && itemDiscountSum != decimal.Zero ? itemDiscountSum : orderItem.ResultSum;
+                    if (itemDiscountSum == decimal.Zero)
                         continue;
 
-                    items.Add((orderItem.Id, discountWithoutAppliedDiscountItemSum));
+                    items.Add((orderItem.Id, itemDiscountSum));
                 }
             }
 
