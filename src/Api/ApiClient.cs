@@ -105,14 +105,12 @@ namespace Get.Front.Logus.Api
                 if (_authData == null)
                     throw new Exception("Error 500. Authorization failed. Check the login and password for the Logus server in the configuration file.");
                 UpdateHeader(_authData);
-                string resp;
                 // The ping returns true only on an empty body, so a 404 or 400 from the ping
                 // endpoint counts as a live session.
                 if (await AuthorizationPing())
-                    resp = await Request(method, uri, data);
+                    return await Request(method, uri, data);
                 else
                     throw new Exception("Authorization failed, check your internet connection and try again.");
-                return resp;
             }
 
             if (response.StatusCode == HttpStatusCode.NotAcceptable)
@@ -178,8 +176,7 @@ namespace Get.Front.Logus.Api
             // off.
             var uri = $"api/Post/Search?request.query={cardNumber}&request.area.folioNo=false&request.area.roomNo=false&request.area.keyCard=true&request.area.loyaltyCard=false";
             var response = await SendRequest(_get, uri, vm);
-            Guest responseValue = String.IsNullOrEmpty(response) ? null : JsonConvert.DeserializeObject<Guest>(response);
-            return responseValue;
+            return String.IsNullOrEmpty(response) ? null : JsonConvert.DeserializeObject<Guest>(response);
         }
         
         /// <summary>
@@ -190,8 +187,7 @@ namespace Get.Front.Logus.Api
         {
             string uri = $"api/Reservation/{folioNo}";
             string response = await SendRequest(_get, uri, vm);
-            Reservation responseValue = String.IsNullOrEmpty(response) ? null : JsonConvert.DeserializeObject<Reservation>(response);
-            return responseValue;
+            return String.IsNullOrEmpty(response) ? null : JsonConvert.DeserializeObject<Reservation>(response);
         }
 
         /// <summary>
@@ -203,8 +199,7 @@ namespace Get.Front.Logus.Api
             // missing setting is sent as an empty value.
             var uri = $"api/Account?userName={Uri.EscapeDataString(Settings.Default.ApiLogin ?? String.Empty)}&password={Uri.EscapeDataString(Settings.Default.ApiPassword ?? String.Empty)}";
             var response = await Request(_get, uri);
-            AuthorizationData responseValue = String.IsNullOrEmpty(response) ? null : JsonConvert.DeserializeObject<AuthorizationData>(response);
-            return responseValue;
+            return String.IsNullOrEmpty(response) ? null : JsonConvert.DeserializeObject<AuthorizationData>(response);
         }
 
         /// <summary>
