@@ -194,7 +194,7 @@ namespace Get.Front.Logus
                 // the start.
                 return await ApiClient.AuthorizationPing();
             }
-            catch (Exception e) when ((e.InnerException as WebException) is { } we &&
+            catch (Exception e) when (e.InnerException is WebException we &&
                                       we.Message.Contains("Невозможно соединиться с удаленным сервером"))
             {
                 LogHandler.ErrorLog("Check your internet connection, failed to connect to the Logus server.");
@@ -202,14 +202,14 @@ namespace Get.Front.Logus
                 PluginContext.Operations.AddErrorMessage("Проверьте подключение к интернету, не удалось соединиться с сервером Logus.", Sender);
                 return false;
             }
-            catch (Exception e) when ((e.InnerException?.InnerException as SocketException) is { } se &&
+            catch (Exception e) when (e.InnerException?.InnerException is SocketException se &&
                          se.Message.Contains("Попытка установить соединение была безуспешной"))
             {
                 LogHandler.FullErrorLog(_source, se);
                 PluginContext.Operations.AddErrorMessage("Некорректно указан адрес сервера Logus в конфигурационном файле. Исправьте адрес сервера и перезагузите iikoFront.", Sender);
                 throw new Exception("The Logus server address is incorrectly specified in the configuration file."); 
             }
-            catch (Exception e) when ((e.InnerException?.InnerException as IOException) is { } ioe &&
+            catch (Exception e) when (e.InnerException?.InnerException is IOException ioe &&
                          ioe.Message.Contains("Сбой установки соединения из-за неожиданного формата пакета"))
             {
                 LogHandler.FullErrorLog(_source, ioe);
